@@ -587,6 +587,7 @@ public class VfpServerCon
         Merror = string.Empty;
         try
         {
+            conn.Close();
             conn.Open();
         }
         catch (Exception ex)
