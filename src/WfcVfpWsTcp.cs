@@ -384,6 +384,7 @@ public class VfpServerCon
     OleDbConnection conn;
     string conStr = ConfigurationManager.AppSettings["connStr"];
     string filePath = ConfigurationManager.AppSettings["filePath"];
+    string procedures = ConfigurationManager.AppSettings["procedures"];
 
     string _merror;
     public VfpServerCon()
@@ -585,6 +586,11 @@ public class VfpServerCon
         cmd.Parameters.AddWithValue("p2", RequestParameter2 ?? string.Empty);
 
         Merror = string.Empty;
+        if (Array.IndexOf(procedures.Split(','), MethodName) < 0)
+        {
+            _merror = MethodName + " is not an allowed procedure.";
+            return cmd;
+        }
         try
         {
             conn.Close();

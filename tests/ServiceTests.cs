@@ -124,13 +124,15 @@ namespace WfcVfpWsTcp.Tests
         }
 
         [Fact]
-        public void AnUnknownProcedureAnswersItsErrorAndTheNextCallStillWorks()
+        public void AFailedOrRefusedCallAnswersItsErrorAndTheNextCallStillWorks()
         {
             string retError;
             IService1 channel = Channel("net.tcp");
-            Assert.Null(channel.StoreDataTable(out retError, "nosuchprocedure", "2026-01-01", "2026-01-31"));
-            Assert.Contains("nosuchprocedure", retError);
+            Assert.Null(channel.StoreDataTable(out retError, "getorders", "notadate", "2026-01-31"));
+            Assert.Contains("notadate", retError);
             Assert.EndsWith("Can not load dataTable", retError);
+            Assert.Null(channel.StoreDataTable(out retError, "concat", "2026-", "01"));
+            Assert.Equal("concat is not an allowed procedure.", retError);
             Assert.Equal(2, channel.StoreDataTable(out retError, "getorders", "2026-01-01", "2026-01-31").Rows.Count);
         }
 
