@@ -251,7 +251,6 @@ namespace WfcVfpWsTcp
                     string paramFrom, string paramTo)
          {
              OrderListCollection olc = VFPSer.StoreCollection(out retError, MethodName, paramFrom, paramTo);
-             retError = retError;
              return olc;
          }
 
