@@ -430,7 +430,7 @@ public class VfpServerCon
         }
         catch (Exception ex)
         {
-            _merror = ex.Message.ToString() + "Can not load dataTable";
+            _merror = ex.Message + "Can not load dataTable";
             retError = Merror;
             return null;     
         }
@@ -469,7 +469,7 @@ public class VfpServerCon
         }
         catch (Exception ax)
         {
-            _merror = ax.Message.ToString() + "Can not load dataset";
+            _merror = ax.Message + "Can not load dataset";
             retError = Merror;
             return null;
         }
@@ -556,7 +556,7 @@ public class VfpServerCon
         }
         catch (Exception e)
         {
-            _merror = "From storefile:" + e.Message.ToString() + "  " + filenamestr;
+            _merror = "From storefile:" + e.Message + "  " + filenamestr;
             retError = Merror;
             return Encoding.UTF8.GetBytes(Merror);
         }
@@ -597,7 +597,7 @@ public class VfpServerCon
         }
         catch (Exception ex)
         {
-            _merror = ex.Message.ToString() + " Can not open conn.";
+            _merror = ex.Message + " Can not open conn.";
             return cmd;
             
         }
@@ -609,7 +609,7 @@ public class VfpServerCon
         }
         catch (Exception e)
         {
-            _merror = e.Message.ToString() + " Can not read " + MethodName + " " + RequestParameter1
+            _merror = e.Message + " Can not read " + MethodName + " " + RequestParameter1
                 + "  " + conn;
             return cmd;
         }
@@ -649,7 +649,7 @@ public class VfpServerCon
         }
         catch (Exception e)
         {
-            Merror = e.Message.ToString() + " Can not execute " + MethodName +
+            Merror = e.Message + " Can not execute " + MethodName +
                 " " + RequestParameter1 + "  " + conn;
             retError = Merror;
             return ocll;
