@@ -198,13 +198,13 @@ namespace WfcVfpWsTcp
          {
              OperationContext context = OperationContext.Current;
              MessageProperties messageProperties = context.IncomingMessageProperties;
-             RemoteEndpointMessageProperty remoteEnpointProperty =
+             RemoteEndpointMessageProperty remoteEndpointProperty =
                  messageProperties[RemoteEndpointMessageProperty.Name] as
                  RemoteEndpointMessageProperty;
              retValue = "From service-error:" + myValue;
              return string.Format(
-                 "Hello {0}! Your IP address is {1} and your port is {2}", myValue, remoteEnpointProperty.Address,
-                       remoteEnpointProperty.Port);
+                 "Hello {0}! Your IP address is {1} and your port is {2}", myValue, remoteEndpointProperty.Address,
+                       remoteEndpointProperty.Port);
          }
 
          public DataTable StoreDataTable(out string retError, string MethodName,
@@ -467,9 +467,9 @@ public class VfpServerCon
             ds.Load(OleReader, LoadOption.OverwriteChanges, ds.Tables[0]);
 
         }
-        catch (Exception ax)
+        catch (Exception ex)
         {
-            _merror = ax.Message + "Can not load dataset";
+            _merror = ex.Message + "Can not load dataset";
             retError = Merror;
             return null;
         }
@@ -574,7 +574,7 @@ public class VfpServerCon
     public OleDbCommand OpenCon(string MethodName, string RequestParameter1, string RequestParameter2)
     {
         // use to read out the data is latin or others
-        OleDbCommand myCmdss = new OleDbCommand("select * from pgp", conn);           
+        OleDbCommand readCmd = new OleDbCommand("select * from pgp", conn);           
         
         //cmd for execute 
       
@@ -605,7 +605,7 @@ public class VfpServerCon
         #region try to read the data
         try
         {
-            myCmdss.ExecuteScalar();
+            readCmd.ExecuteScalar();
         }
         catch (Exception e)
         {
@@ -613,7 +613,7 @@ public class VfpServerCon
                 + "  " + conn;
             return cmd;
         }
-        myCmdss.Dispose();
+        readCmd.Dispose();
         #endregion
 
         return cmd;
@@ -624,12 +624,12 @@ public class VfpServerCon
     public OrderListCollection StoreCollection(out string retError, string MethodName,
        string RequestParameter1, string RequestParameter2)
     {
-        OrderListCollection ocll = new OrderListCollection();
+        OrderListCollection olc = new OrderListCollection();
         OleDbCommand cmd = OpenCon(MethodName, RequestParameter1, RequestParameter2);
         if (Merror != string.Empty)
         {
             retError = Merror;
-            return ocll;
+            return olc;
         }
 
         OleDbDataReader dr = null;
@@ -644,7 +644,7 @@ public class VfpServerCon
                 od.Doctype = dr["doctype"].ToString();
                 od.Wareid = dr["wareid"].ToString();
                 od.Orderdate = (DateTime)dr["orderdate"];
-                ocll.Add(od);
+                olc.Add(od);
             }
         }
         catch (Exception e)
@@ -652,12 +652,12 @@ public class VfpServerCon
             Merror = e.Message + " Can not execute " + MethodName +
                 " " + RequestParameter1 + "  " + conn;
             retError = Merror;
-            return ocll;
+            return olc;
         }
         dr.Dispose();
         conn.Close();
         retError = "";          
-        return ocll;
+        return olc;
     }
 }
 #endregion
